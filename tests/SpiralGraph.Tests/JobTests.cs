@@ -1,0 +1,288 @@
+using HeadlessHost;
+using SkiaSharp;
+using SpiralGraph.Views;
+
+// The app, its dispatcher and Application.Current are process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SpiralGraph.Tests;
+
+/// <summary>
+/// One test a job of shared/JOBS.md: each starts the app as the host does and drives MainPage as a
+/// user would, then checks what the user sees.
+/// </summary>
+public class JobTests
+{
+    private static readonly SKColor RedInk = new(237, 10, 63);
+    private static readonly SKColor BlueInk = new(0, 102, 255);
+    private static readonly SKColor RingEdge = new(46, 90, 116);
+
+    [Fact]
+    public void Start_ShowsReadyAndPresentsAFrameOnTanPaper()
+    {
+        var app = HeadlessApp.Start();
+        Wait(app, 0.3);
+
+        Assert.Equal("Ready · 11 lobes · 9 trips", Text(app, "StatusLabel"));
+        Assert.Equal("11 lobes · 9 trip(s) · inside", Text(app, "PatternInfoLabel"));
+        using var frame = Frame(app);
+        Assert.True(Near(frame.GetPixel(3, 3), new SKColor(232, 213, 183)));
+    }
+
+    [Fact]
+    public void Draw_PausesResumesAndEndsDone()
+    {
+        var app = ShortPatternAtTopSpeed();
+        int inkAtStart = Count(Frame(app), RedInk);
+
+        app.Click("PlayBtn");
+        Assert.Equal("Drawing · 1 lobes · 1 trips", Text(app, "StatusLabel"));
+        Wait(app, 0.15);
+        app.Click("PauseBtn");
+        Assert.Equal("Paused · 1 lobes · 1 trips", Text(app, "StatusLabel"));
+        Assert.Equal("Resume", ToolTipProperties.GetText(Find<Button>(app, "PlayBtn")));
+        app.Click("PlayBtn");
+        Wait(app, 1.2);
+
+        Assert.Equal("Done · 1 lobes · 1 trips", Text(app, "StatusLabel"));
+        Assert.True(Count(Frame(app), RedInk) > inkAtStart + 1000);
+    }
+
+    [Fact]
+    public void Reverse_IsOffAtTheStartAndRewindsErasingInk()
+    {
+        var app = StartSettled();
+        Assert.Contains("disabled", app.Click("ReverseBtn"));
+        var atStart = app.Frame();
+        app.Slide("SpeedSlider", 20);
+        app.Click("PlayBtn");
+        Wait(app, 0.4);
+        app.Click("PauseBtn");
+        Wait(app, 0.2);
+        Assert.True(Count(Frame(app), RedInk) > Count(SKBitmap.Decode(atStart), RedInk) + 500);
+
+        app.Click("ReverseBtn");
+        Assert.Equal("Reverse · 11 lobes · 9 trips", Text(app, "StatusLabel"));
+        Wait(app, 1);
+
+        Assert.Equal("Ready · 11 lobes · 9 trips", Text(app, "StatusLabel"));
+        Assert.False(Find<Button>(app, "ReverseBtn").IsEnabled);
+        Assert.Equal(atStart, app.Frame());
+    }
+
+    [Fact]
+    public void Speed_SnapsToAWholeStep()
+    {
+        var app = HeadlessApp.Start();
+        app.Slide("SpeedSlider", 7.6);
+
+        Assert.Equal(8, Find<Slider>(app, "SpeedSlider").Value);
+        Assert.Equal("8×", Text(app, "SpeedLabel"));
+    }
+
+    [Fact]
+    public void DrawForever_KeepsDrawingPastThePeriod()
+    {
+        var app = ShortPatternAtTopSpeed();
+        app.Click("ForeverBtn");
+        app.Click("PlayBtn");
+        Wait(app, 1.2);
+
+        Assert.Equal("Drawing ∞ · 1 lobes · 1 trips", Text(app, "StatusLabel"));
+    }
+
+    [Fact]
+    public void PatternPreview_OffAndOnChangesTheFrame()
+    {
+        var app = HeadlessApp.Start();
+        Wait(app, 0.6);
+        app.Click("PreviewBtn");
+        Wait(app, 0.3);
+        var off = app.Frame();
+        app.Click("PreviewBtn");
+        Wait(app, 0.3);
+
+        Assert.NotEqual(off, app.Frame());
+    }
+
+    [Fact]
+    public void Clear_ErasesInkAndGoesBackToReady()
+    {
+        var app = StartSettled();
+        var atStart = app.Frame();
+        app.Slide("SpeedSlider", 20);
+        app.Click("PlayBtn");
+        Wait(app, 0.4);
+        app.Click("Clear");
+        Wait(app, 0.3);
+
+        Assert.Equal("Ready · 11 lobes · 9 trips", Text(app, "StatusLabel"));
+        Assert.Equal(atStart, app.Frame());
+    }
+
+    [Fact]
+    public void FixedPieceAndMode_SetThePatternLine()
+    {
+        var app = HeadlessApp.Start();
+        app.Click("Bar");
+        Assert.Equal("Bar · around the outside", Text(app, "PatternInfoLabel"));
+        Assert.Equal("Ready · bar", Text(app, "StatusLabel"));
+
+        app.Click("Donut");
+        app.Click("Outside");
+        Assert.Equal("11 lobes · 3 trip(s) · outside", Text(app, "PatternInfoLabel"));
+        Assert.Equal("Ready · 11 lobes · 3 trips", Text(app, "StatusLabel"));
+    }
+
+    [Fact]
+    public void RingAndBarSizes_AreCorrectedAndBadTextReverts()
+    {
+        var app = HeadlessApp.Start();
+        app.Type("InnerStepper", "20");
+        Assert.Equal(37, Find<MmStepper>(app, "InnerStepper").Value);
+        Assert.Equal("1 lobes · 36 trip(s) · inside", Text(app, "PatternInfoLabel"));
+
+        app.Type("OuterStepper", "");
+        app.Type("OuterStepper", "abc");
+        Assert.Equal(96, Find<MmStepper>(app, "OuterStepper").Value);
+
+        app.Click("Bar");
+        app.Type("WidthStepper", "90");
+        Assert.Equal(90, Find<MmStepper>(app, "LengthStepper").Value);
+    }
+
+    [Fact]
+    public void WheelAndHole_FollowTheSteppersAndTheRuler()
+    {
+        var app = HeadlessApp.Start();
+        app.Type("WheelStepper", "30");
+        Assert.Equal("5 lobes · 3 trip(s) · inside", Text(app, "PatternInfoLabel"));
+
+        app.Click("HoleStepper/+");
+        Assert.Equal(12.5, Find<MmStepper>(app, "HoleStepper").Value);
+        app.Click("HoleRuler/5.0 mm from center");
+        Assert.Equal(5, Find<MmStepper>(app, "HoleStepper").Value);
+        app.Type("HoleStepper", "99");
+        Assert.Equal(14.5, Find<MmStepper>(app, "HoleStepper").Value);
+
+        app.Type("WheelStepper", "");
+        Assert.Equal("5 lobes · 3 trip(s) · inside", Text(app, "PatternInfoLabel"));
+    }
+
+    [Fact]
+    public void InkColour_NewInkTakesTheSwatchOldInkKeepsItsOwn()
+    {
+        var app = HeadlessApp.Start();
+        app.Slide("SpeedSlider", 20);
+        app.Click("PlayBtn");
+        Wait(app, 0.3);
+        app.Click("PauseBtn");
+        app.Click("ColorPalette/Blue");
+        app.Click("PlayBtn");
+        Wait(app, 0.3);
+        app.Click("PauseBtn");
+        Wait(app, 0.3);
+
+        using var frame = Frame(app);
+        Assert.True(Count(frame, RedInk) > 300);
+        Assert.True(Count(frame, BlueInk) > 300);
+    }
+
+    [Fact]
+    public void Paper_SwatchChangesTheBackground()
+    {
+        var app = HeadlessApp.Start();
+        app.Click("BackgroundPalette/Navy");
+        Wait(app, 0.3);
+
+        using var frame = Frame(app);
+        Assert.True(Near(frame.GetPixel(3, 3), new SKColor(10, 22, 46)));
+    }
+
+    [Fact]
+    public void InkKeptHint_ShowsWhenPausedMidDrawingThenHides()
+    {
+        var app = HeadlessApp.Start();
+        app.Slide("SpeedSlider", 20);
+        app.Click("PlayBtn");
+        Wait(app, 0.2);
+        app.Click("PauseBtn");
+        app.Type("WheelStepper", "30");
+
+        var hint = Find<Label>(app, "HintLabel");
+        Assert.True(hint.IsVisible);
+        Assert.Equal("Ink kept · new 30 mm wheel", hint.Text);
+        Wait(app, 2.7);
+        Assert.False(hint.IsVisible);
+    }
+
+    [Fact]
+    public void UserGuide_OpensAndCloses()
+    {
+        var app = HeadlessApp.Start();
+        app.Click("?");
+        Assert.NotSame(app.Page, app.TopPage);
+        Assert.Contains("User guide", app.Show());
+
+        app.Click("Close");
+        Assert.Same(app.Page, app.TopPage);
+    }
+
+    [Fact]
+    public void PhoneLayout_MovesTheControlsUnderTheCanvas()
+    {
+        var app = HeadlessApp.Start();
+        app.Resize(600, 900);
+        Wait(app, 0.3);
+
+        Assert.Equal(2, Grid.GetRow(Find<Grid>(app, "ControlColumn")));
+        Assert.Equal(26, Find<MmStepper>(app, "WheelStepper").HeightRequest);
+        Assert.Equal(28, ((Button)Find<FlexLayout>(app, "ColorPalette").Children[0]).WidthRequest);
+        Assert.Equal(600, Frame(app).Width);
+    }
+
+    /// <summary>
+    /// The first frames after a resize are drawn small; Center redraws the unchanged picture once
+    /// the resize has settled, so later frames compare at the same size.
+    /// </summary>
+    private static HeadlessApp StartSettled()
+    {
+        var app = HeadlessApp.Start();
+        Wait(app, 0.5);
+        app.Click("Center");
+        Wait(app, 0.3);
+        return app;
+    }
+
+    /// <summary>A 40 mm wheel in the 80 mm ring closes in one trip, so a pattern ends in half a second at 20×.</summary>
+    private static HeadlessApp ShortPatternAtTopSpeed()
+    {
+        var app = HeadlessApp.Start();
+        app.Type("WheelStepper", "40");
+        app.Slide("SpeedSlider", 20);
+        Wait(app, 0.3);
+        return app;
+    }
+
+    private static void Wait(HeadlessApp app, double seconds) => app.Dispatcher.RunFor(TimeSpan.FromSeconds(seconds));
+
+    private static T Find<T>(HeadlessApp app, string name) => (T)app.Page.FindByName(name);
+
+    private static string Text(HeadlessApp app, string label) => Find<Label>(app, label).Text;
+
+    private static SKBitmap Frame(HeadlessApp app) => SKBitmap.Decode(app.Frame());
+
+    private static bool Near(SKColor a, SKColor b) =>
+        System.Math.Abs(a.Red - b.Red) + System.Math.Abs(a.Green - b.Green) + System.Math.Abs(a.Blue - b.Blue) < 60;
+
+    private static int Count(SKBitmap frame, SKColor colour) => frame.Pixels.Count(p => Near(p, colour));
+
+    private static (double X, double Y) Centroid(SKBitmap frame, SKColor colour)
+    {
+        var pixels = frame.Pixels;
+        var points = Enumerable.Range(0, pixels.Length)
+            .Where(i => Near(pixels[i], colour))
+            .Select(i => (X: i % frame.Width, Y: i / frame.Width)).ToList();
+        return (points.Average(p => p.X), points.Average(p => p.Y));
+    }
+}
