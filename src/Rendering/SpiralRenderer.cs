@@ -146,8 +146,9 @@ public sealed class SpiralRenderer : IDisposable
         // The view center sits above the HUD strip, not at the surface's middle.
         float cy = margin + viewH * 0.5f;
 
-        // Center the view on the fixed piece's origin.
-        Vector2 paperAnchor = pose.FixedOrigin;
+        // The view is anchored at the model's middle, not at the fixed piece's origin, so moving
+        // that origin moves the piece, the wheel and the ink across the paper.
+        Vector2 paperAnchor = Vector2.Zero;
         canvas.Save();
         canvas.Translate(cx, cy);
         canvas.Scale(scale, scale);

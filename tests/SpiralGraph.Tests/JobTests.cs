@@ -121,6 +121,23 @@ public class JobTests
     }
 
     [Fact]
+    public void DragMovesTheFixedPieceAndCenterPutsItBack()
+    {
+        var app = StartSettled();
+        var centered = app.Frame();
+        var ringBefore = Centroid(SKBitmap.Decode(centered), RingEdge);
+
+        app.Drag(200, -100);
+        Wait(app, 0.3);
+        var ringAfter = Centroid(Frame(app), RingEdge);
+        Assert.True(ringAfter.X > ringBefore.X + 100 && ringAfter.Y < ringBefore.Y - 50, $"ring {ringBefore} -> {ringAfter}");
+
+        app.Click("Center");
+        Wait(app, 0.3);
+        Assert.Equal(centered, app.Frame());
+    }
+
+    [Fact]
     public void FixedPieceAndMode_SetThePatternLine()
     {
         var app = HeadlessApp.Start();
