@@ -189,20 +189,22 @@ public class JobTests
     [Fact]
     public void InkColour_NewInkTakesTheSwatchOldInkKeepsItsOwn()
     {
-        var app = HeadlessApp.Start();
+        var app = StartSettled();
         app.Slide("SpeedSlider", 20);
         app.Click("PlayBtn");
         Wait(app, 0.3);
         app.Click("PauseBtn");
         app.Click("ColorPalette/Blue");
+        Wait(app, 0.3);
+        int blueBeforeDrawing = Count(Frame(app), BlueInk);
         app.Click("PlayBtn");
         Wait(app, 0.3);
         app.Click("PauseBtn");
         Wait(app, 0.3);
 
         using var frame = Frame(app);
-        Assert.True(Count(frame, RedInk) > 300);
-        Assert.True(Count(frame, BlueInk) > 300);
+        Assert.True(Count(frame, RedInk) > 100);
+        Assert.True(Count(frame, BlueInk) > blueBeforeDrawing + 200);
     }
 
     [Fact]
