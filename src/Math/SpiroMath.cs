@@ -227,9 +227,10 @@ public static class SpiroMath
         // The centre sits r out along the outward normal from the contact point.
         Vector2 center = new((float)(cx + r * nx), (float)(cy + r * ny));
         Vector2 contact = new((float)cx, (float)cy);
-        // Spin is the travel direction minus the angle rolled so far. The pen lies d along (−sin,
-        // cos) of that spin.
-        double spin = travelAngle - (s / r);
+        // Spin is the travel direction plus the angle rolled so far, so the wheel turns the way it
+        // rolls and the point touching the bar stands still. The pen lies d along (−sin, cos) of
+        // that spin.
+        double spin = travelAngle + (s / r);
         Vector2 pen = new(
             (float)(center.X + d * -System.Math.Sin(spin)),
             (float)(center.Y + d * System.Math.Cos(spin)));

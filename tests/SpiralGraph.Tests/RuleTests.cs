@@ -78,6 +78,33 @@ public class RuleTests
     }
 
     [Fact]
+    public void StadiumAround_RollsOverTheFourSegmentsWithoutSlipping()
+    {
+        // An 80 x 12 bar: 68 flat, a cap of 6π, then back along the other edge and the other cap.
+        const double flat = 68, semi = System.Math.PI * 6, wheel = 18;
+        var bottom = SpiroMath.StadiumAround(80, 12, wheel, 0, flat / 2);
+        var rightCap = SpiroMath.StadiumAround(80, 12, wheel, 0, flat + semi / 2);
+        var top = SpiroMath.StadiumAround(80, 12, wheel, 0, flat + semi + flat / 2);
+        var leftCap = SpiroMath.StadiumAround(80, 12, wheel, 0, 2 * flat + semi + semi / 2);
+        AssertNear(new Vector2(0, -6), bottom.Contact);
+        AssertNear(new Vector2(0, -24), bottom.Center);
+        AssertNear(new Vector2(40, 0), rightCap.Contact);
+        AssertNear(new Vector2(58, 0), rightCap.Center);
+        AssertNear(new Vector2(0, 6), top.Contact);
+        AssertNear(new Vector2(-40, 0), leftCap.Contact);
+
+        // A pen on the rim starts at the contact point and, as the wheel rolls, barely moves.
+        foreach (double s in new[] { 0.0, flat, flat + semi })
+        {
+            var pose = SpiroMath.StadiumAround(80, 12, wheel, wheel, s);
+            var later = SpiroMath.StadiumAround(80, 12, wheel, wheel, s + 0.01);
+            if (s == 0)
+                AssertNear(pose.Contact, pose.Pen);
+            Assert.True(Vector2.Distance(pose.Pen, later.Pen) < 0.002f + Vector2.Distance(pose.Pen, pose.Contact) * 0.01f);
+        }
+    }
+
+    [Fact]
     public void Engine_CompletesAtThePeriodAndPlayRestartsInANewStroke()
     {
         var engine = Drawn(0);
