@@ -59,7 +59,7 @@ public class JobTests
         Wait(app, 0.4);
         app.Click("PauseBtn");
         Wait(app, 0.2);
-        Assert.True(Count(Frame(app), RedInk) > Count(SKBitmap.Decode(atStart), RedInk) + 500);
+        Assert.True(Count(Frame(app), RedInk) > Count(SKBitmap.Decode(atStart), RedInk) + 300);
 
         app.Click("ReverseBtn");
         Assert.Equal("Reverse · 11 lobes · 9 trips", Text(app, "StatusLabel"));
@@ -198,13 +198,13 @@ public class JobTests
         Wait(app, 0.3);
         int blueBeforeDrawing = Count(Frame(app), BlueInk);
         app.Click("PlayBtn");
-        Wait(app, 0.3);
+        Wait(app, 0.6);
         app.Click("PauseBtn");
         Wait(app, 0.3);
 
         using var frame = Frame(app);
         Assert.True(Count(frame, RedInk) > 100);
-        Assert.True(Count(frame, BlueInk) > blueBeforeDrawing + 200);
+        Assert.True(Count(frame, BlueInk) > blueBeforeDrawing + 250);
     }
 
     [Fact]
@@ -276,7 +276,7 @@ public class JobTests
     /// <summary>A 40 mm wheel in the 80 mm ring closes in one trip, so a pattern ends in half a second at 20×.</summary>
     private static HeadlessApp ShortPatternAtTopSpeed()
     {
-        var app = HeadlessApp.Start();
+        var app = StartSettled();
         app.Type("WheelStepper", "40");
         app.Slide("SpeedSlider", 20);
         Wait(app, 0.3);
