@@ -120,11 +120,13 @@ public sealed class HeadlessApp
             yield return $"{stepper.StyleId}: {stepper.Value}";
     }
 
+    /// <summary>The Image that shows the canvas's frames.</summary>
+    public Image CanvasImage => Shown(Canvas).OfType<Image>().First();
+
     /// <summary>The JPEG frame the canvas last presented, or null before the first one.</summary>
     public byte[]? Frame()
     {
-        var image = Shown(Canvas).OfType<Image>().First();
-        if (image.Source is not StreamImageSource source)
+        if (CanvasImage.Source is not StreamImageSource source)
             return null;
         using var stream = source.Stream(CancellationToken.None).GetAwaiter().GetResult();
         using var copy = new MemoryStream();

@@ -18,6 +18,12 @@ public sealed class HeadlessDispatcher : IDispatcherProvider, IDispatcher
 
     public bool IsDispatchRequired => Thread.CurrentThread != _uiThread;
 
+    /// <summary>How many timers are ticking: a view that has nothing left to do stops its own.</summary>
+    public int RunningTimers
+    {
+        get { lock (_timers) return _timers.Count; }
+    }
+
     public IDispatcher? GetForCurrentThread() => this;
 
     public bool Dispatch(Action action)

@@ -21,7 +21,6 @@ public class JobTests
     public void Start_ShowsReadyAndPresentsAFrameOnTanPaper()
     {
         var app = HeadlessApp.Start();
-        Wait(app, 0.3);
 
         Assert.Equal("Ready · 11 lobes · 9 trips", Text(app, "StatusLabel"));
         Assert.Equal("11 lobes · 9 trip(s) · inside", Text(app, "PatternInfoLabel"));
@@ -42,10 +41,11 @@ public class JobTests
         Assert.Equal("Paused · 1 lobes · 1 trips", Text(app, "StatusLabel"));
         Assert.Equal("Resume", ToolTipProperties.GetText(Find<Button>(app, "PlayBtn")));
         app.Click("PlayBtn");
-        Wait(app, 1.2);
+        using var done = Frame(app);
+        RunUntil(app, () => Text(app, "StatusLabel").StartsWith("Done"));
 
         Assert.Equal("Done · 1 lobes · 1 trips", Text(app, "StatusLabel"));
-        Assert.True(Count(Frame(app), RedInk) > inkAtStart + 1000);
+        Assert.True(Count(done, RedInk) > inkAtStart + 1000);
     }
 
     [Fact]
@@ -56,18 +56,18 @@ public class JobTests
         var atStart = app.Frame();
         app.Slide("SpeedSlider", 20);
         app.Click("PlayBtn");
-        Wait(app, 0.4);
+        Wait(app, 0.8);
         app.Click("PauseBtn");
-        Wait(app, 0.2);
         Assert.True(Count(Frame(app), RedInk) > Count(SKBitmap.Decode(atStart), RedInk) + 300);
 
         app.Click("ReverseBtn");
         Assert.Equal("Reverse · 11 lobes · 9 trips", Text(app, "StatusLabel"));
-        Wait(app, 1);
+        var rewound = FrameBytes(app);
+        RunUntil(app, () => Text(app, "StatusLabel").StartsWith("Ready"));
 
         Assert.Equal("Ready · 11 lobes · 9 trips", Text(app, "StatusLabel"));
         Assert.False(Find<Button>(app, "ReverseBtn").IsEnabled);
-        Assert.Equal(atStart, app.Frame());
+        Assert.Equal(atStart, rewound);
     }
 
     [Fact]
@@ -86,7 +86,7 @@ public class JobTests
         var app = ShortPatternAtTopSpeed();
         app.Click("ForeverBtn");
         app.Click("PlayBtn");
-        Wait(app, 1.2);
+        Wait(app, 2);
 
         Assert.Equal("Drawing ∞ · 1 lobes · 1 trips", Text(app, "StatusLabel"));
     }
@@ -94,15 +94,12 @@ public class JobTests
     [Fact]
     public void PatternPreview_OffAndOnChangesTheFrame()
     {
-        var app = HeadlessApp.Start();
-        Wait(app, 0.6);
+        var app = StartSettled();
         app.Click("PreviewBtn");
-        Wait(app, 0.3);
-        var off = app.Frame();
+        var off = FrameBytes(app);
         app.Click("PreviewBtn");
-        Wait(app, 0.3);
 
-        Assert.NotEqual(off, app.Frame());
+        Assert.NotEqual(off, FrameBytes(app));
     }
 
     [Fact]
@@ -114,10 +111,9 @@ public class JobTests
         app.Click("PlayBtn");
         Wait(app, 0.4);
         app.Click("Clear");
-        Wait(app, 0.3);
 
         Assert.Equal("Ready · 11 lobes · 9 trips", Text(app, "StatusLabel"));
-        Assert.Equal(atStart, app.Frame());
+        Assert.Equal(atStart, FrameBytes(app));
     }
 
     [Fact]
@@ -128,13 +124,11 @@ public class JobTests
         var ringBefore = Centroid(SKBitmap.Decode(centered), RingEdge);
 
         app.Drag(200, -100);
-        Wait(app, 0.3);
         var ringAfter = Centroid(Frame(app), RingEdge);
         Assert.True(ringAfter.X > ringBefore.X + 100 && ringAfter.Y < ringBefore.Y - 50, $"ring {ringBefore} -> {ringAfter}");
 
         app.Click("Center");
-        Wait(app, 0.3);
-        Assert.Equal(centered, app.Frame());
+        Assert.Equal(centered, FrameBytes(app));
     }
 
     [Fact]
@@ -192,15 +186,13 @@ public class JobTests
         var app = StartSettled();
         app.Slide("SpeedSlider", 20);
         app.Click("PlayBtn");
-        Wait(app, 0.3);
+        Wait(app, 0.5);
         app.Click("PauseBtn");
         app.Click("ColorPalette/Blue");
-        Wait(app, 0.3);
         int blueBeforeDrawing = Count(Frame(app), BlueInk);
         app.Click("PlayBtn");
-        Wait(app, 0.6);
+        Wait(app, 1);
         app.Click("PauseBtn");
-        Wait(app, 0.3);
 
         using var frame = Frame(app);
         Assert.True(Count(frame, RedInk) > 100);
@@ -212,7 +204,6 @@ public class JobTests
     {
         var app = HeadlessApp.Start();
         app.Click("BackgroundPalette/Navy");
-        Wait(app, 0.3);
 
         using var frame = Frame(app);
         Assert.True(Near(frame.GetPixel(3, 3), new SKColor(10, 22, 46)));
@@ -231,7 +222,7 @@ public class JobTests
         var hint = Find<Label>(app, "HintLabel");
         Assert.True(hint.IsVisible);
         Assert.Equal("Ink kept · new 30 mm wheel", hint.Text);
-        Wait(app, 2.7);
+        RunUntil(app, () => !hint.IsVisible);
         Assert.False(hint.IsVisible);
     }
 
@@ -252,7 +243,6 @@ public class JobTests
     {
         var app = HeadlessApp.Start();
         app.Resize(600, 900);
-        Wait(app, 0.3);
 
         Assert.Equal(2, Grid.GetRow(Find<Grid>(app, "ControlColumn")));
         Assert.Equal(26, Find<MmStepper>(app, "WheelStepper").HeightRequest);
@@ -269,7 +259,7 @@ public class JobTests
         var app = HeadlessApp.Start();
         Wait(app, 0.5);
         app.Click("Center");
-        Wait(app, 0.3);
+        FrameBytes(app);
         return app;
     }
 
@@ -279,7 +269,7 @@ public class JobTests
         var app = StartSettled();
         app.Type("WheelStepper", "40");
         app.Slide("SpeedSlider", 20);
-        Wait(app, 0.3);
+        FrameBytes(app);
         return app;
     }
 
@@ -289,7 +279,39 @@ public class JobTests
 
     private static string Text(HeadlessApp app, string label) => Find<Label>(app, label).Text;
 
-    private static SKBitmap Frame(HeadlessApp app) => SKBitmap.Decode(app.Frame());
+    private static void RunUntil(HeadlessApp app, Func<bool> done)
+    {
+        var giveUp = DateTime.UtcNow.AddSeconds(10);
+        while (!done() && DateTime.UtcNow < giveUp)
+            app.Dispatcher.RunFor(TimeSpan.FromMilliseconds(20));
+    }
+
+    /// <summary>
+    /// The frame the user is left with. Each change restarts the canvas's frame timer, and the tick
+    /// that queues the last frame also stops it, so once it has stopped one more frame lands. Called
+    /// with the timer already stopped, it returns the frame shown.
+    /// </summary>
+    private static byte[] FrameBytes(HeadlessApp app)
+    {
+        var image = app.CanvasImage;
+        bool running = app.Dispatcher.RunningTimers > 1, stopped = false;
+        ImageSource? shownAtStop = null;
+        var giveUp = DateTime.UtcNow.AddSeconds(10);
+        while (running && DateTime.UtcNow < giveUp)
+        {
+            app.Dispatcher.RunPending();
+            if (app.Dispatcher.RunningTimers > 1)
+                stopped = false;
+            else if (!stopped)
+                (stopped, shownAtStop) = (true, image.Source);
+            else if (image.Source != shownAtStop)
+                break;
+            Thread.Sleep(1);
+        }
+        return app.Frame()!;
+    }
+
+    private static SKBitmap Frame(HeadlessApp app) => SKBitmap.Decode(FrameBytes(app));
 
     private static bool Near(SKColor a, SKColor b) =>
         System.Math.Abs(a.Red - b.Red) + System.Math.Abs(a.Green - b.Green) + System.Math.Abs(a.Blue - b.Blue) < 60;
