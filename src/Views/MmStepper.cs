@@ -75,7 +75,7 @@ public sealed class MmStepper : ContentView
         get => _value;
         set
         {
-            double v = System.Math.Round(System.Math.Clamp(value, Minimum, System.Math.Max(Minimum, Maximum)), _decimalPlaces, MidpointRounding.AwayFromZero);
+            double v = System.Math.Round(System.Math.Clamp(value, Minimum, Maximum), _decimalPlaces, MidpointRounding.AwayFromZero);
             // The field is rewritten even when the value stays, so rejected or unrounded text
             // never lingers in it.
             bool changed = v != _value;

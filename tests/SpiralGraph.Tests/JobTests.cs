@@ -71,13 +71,22 @@ public class JobTests
     }
 
     [Fact]
-    public void Speed_SnapsToAWholeStep()
+    public void Speed_SnapsToAWholeStepAndDrawsFaster()
     {
-        var app = HeadlessApp.Start();
+        var app = StartSettled();
         app.Slide("SpeedSlider", 7.6);
 
         Assert.Equal(8, Find<Slider>(app, "SpeedSlider").Value);
         Assert.Equal("8×", Text(app, "SpeedLabel"));
+
+        // One second at 8x fills about a tenth of the progress bar under the canvas; at 1x it
+        // would be a sixtieth.
+        app.Click("PlayBtn");
+        Wait(app, 1);
+        app.Click("PauseBtn");
+        using var frame = Frame(app);
+        int filled = Enumerable.Range(frame.Height - 13, 4).Sum(y => Enumerable.Range(0, frame.Width).Count(x => Near(frame.GetPixel(x, y), RedInk)));
+        Assert.True(filled > 50, $"{filled} pixels of the progress bar filled");
     }
 
     [Fact]
