@@ -16,12 +16,10 @@ public sealed class HeadlessApp
     private HeadlessApp(HeadlessDispatcher dispatcher, Window window)
     {
         Dispatcher = dispatcher;
-        Window = window;
         Page = (MainPage)window.Page!;
     }
 
     public HeadlessDispatcher Dispatcher { get; }
-    public Window Window { get; }
     public MainPage Page { get; }
 
     /// <summary>The page the user looks at: the open modal page, else MainPage.</summary>
