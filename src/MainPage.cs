@@ -272,10 +272,10 @@ public partial class MainPage : ContentPage
     {
         if (_selectedBackgroundButton is not null)
         {
-            // MAUI Color channels run from 0 to 1, so 1.8 here matches the 600/765 light threshold
-            // used when the buttons are built.
+            // MAUI Color channels run from 0 to 1, so 600 / 255 here matches the 600/765 light
+            // threshold used when the buttons are built.
             bool light = _selectedBackgroundButton.BackgroundColor.Red + _selectedBackgroundButton.BackgroundColor.Green
-                + _selectedBackgroundButton.BackgroundColor.Blue > 1.8;
+                + _selectedBackgroundButton.BackgroundColor.Blue > 600 / 255.0;
             _selectedBackgroundButton.BorderColor = light ? Color.FromArgb("#667788") : Colors.Transparent;
         }
         _selectedBackgroundButton = btn;

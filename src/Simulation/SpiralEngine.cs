@@ -17,6 +17,11 @@ public sealed class SpiralEngine
     private readonly object _lock = new();
     private readonly List<InkStroke> _strokes = new();
     private InkStroke? _activeStroke;
+    /// <summary>
+    /// Index of the first stroke of the current pass. Reverse trims only from here on, so the ink
+    /// of earlier completed passes stays.
+    /// </summary>
+    private int _passStart;
 
     private DrawingSetup _setup;
     private SKColor _inkColor;
@@ -130,6 +135,7 @@ public sealed class SpiralEngine
             {
                 _sessionParam = 0;
                 _isComplete = false;
+                _passStart = _strokes.Count;
                 BeginStroke();
                 SampleCurrentUnlocked(force: true);
             }
@@ -177,6 +183,7 @@ public sealed class SpiralEngine
             {
                 _sessionParam = 0;
                 _isComplete = false;
+                _passStart = _strokes.Count;
                 BeginStroke();
                 SampleCurrentUnlocked(force: true);
             }
@@ -192,6 +199,7 @@ public sealed class SpiralEngine
             // The only place where all ink is discarded.
             _strokes.Clear();
             _activeStroke = null;
+            _passStart = 0;
             _sessionParam = 0;
             _isComplete = false;
             _isPlaying = false;
@@ -441,17 +449,17 @@ public sealed class SpiralEngine
 
     private void TrimInkUnlocked()
     {
-        for (int i = _strokes.Count - 1; i >= 0; i--)
+        for (int i = _strokes.Count - 1; i >= _passStart; i--)
         {
             var s = _strokes[i];
-            // Drops points sampled beyond the current position and removes strokes that become
-            // empty.
+            // Drops points of this pass sampled beyond the current position and removes strokes
+            // that become empty.
             while (s.Points.Count > 0 && s.Points[^1].Theta > _sessionParam + 1e-9)
                 s.Points.RemoveAt(s.Points.Count - 1);
             if (s.Points.Count == 0)
                 _strokes.RemoveAt(i);
         }
-        _activeStroke = _strokes.Count > 0 ? _strokes[^1] : null;
+        _activeStroke = _strokes.Count > _passStart ? _strokes[^1] : null;
         // If the surviving tail has a different colour, a new stroke in the current colour begins
         // here.
         if (_activeStroke is null || !_activeStroke.Color.Equals(_inkColor))

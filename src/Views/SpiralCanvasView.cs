@@ -269,8 +269,9 @@ public sealed class SpiralCanvasView : ContentView, IDisposable
     {
         if (_disposed) return;
         // Cleared before snapshotting, so a change made during this render sets the flag again and
-        // gets its own frame.
-        _dirty = false;
+        // gets its own frame. While a resize settles it stays set, so the timer runs on and a
+        // full-size frame follows the small ones.
+        _dirty = IsSettling();
 
         int bbW = System.Math.Max(2, (int)System.Math.Round(_hostW > 1 ? _hostW : Width));
         int bbH = System.Math.Max(2, (int)System.Math.Round(_hostH > 1 ? _hostH : Height));

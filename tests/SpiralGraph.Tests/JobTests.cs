@@ -26,6 +26,8 @@ public class JobTests
         Assert.Equal("11 lobes · 9 trip(s) · inside", Text(app, "PatternInfoLabel"));
         using var frame = Frame(app);
         Assert.True(Near(frame.GetPixel(3, 3), new SKColor(232, 213, 183)));
+        // Once the start's resize settles, the frame is drawn at the canvas's full size.
+        Assert.Equal(app.Canvas.Width, frame.Width);
     }
 
     [Fact]
@@ -68,6 +70,22 @@ public class JobTests
         Assert.Equal("Ready · 11 lobes · 9 trips", Text(app, "StatusLabel"));
         Assert.False(Find<Button>(app, "ReverseBtn").IsEnabled);
         Assert.Equal(atStart, rewound);
+    }
+
+    [Fact]
+    public void Reverse_KeepsTheInkOfAnEarlierFinishedPass()
+    {
+        var app = ShortPatternAtTopSpeed();
+        int inkAtStart = Count(Frame(app), RedInk);
+        app.Click("PlayBtn");
+        RunUntil(app, () => Text(app, "StatusLabel").StartsWith("Done"));
+        app.Click("PlayBtn");
+        Wait(app, 0.2);
+        app.Click("PauseBtn");
+
+        app.Click("ReverseBtn");
+        RunUntil(app, () => Text(app, "StatusLabel").StartsWith("Ready"));
+        Assert.True(Count(Frame(app), RedInk) > inkAtStart + 200);
     }
 
     [Fact]
@@ -260,14 +278,12 @@ public class JobTests
     }
 
     /// <summary>
-    /// The first frames after a resize are drawn small; Center redraws the unchanged picture once
-    /// the resize has settled, so later frames compare at the same size.
+    /// The first frames after a resize are drawn small; this waits for the full-size frame the
+    /// canvas settles on, so later frames compare at the same size.
     /// </summary>
     private static HeadlessApp StartSettled()
     {
         var app = HeadlessApp.Start();
-        Wait(app, 0.5);
-        app.Click("Center");
         FrameBytes(app);
         return app;
     }
