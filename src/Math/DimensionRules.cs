@@ -77,12 +77,12 @@ public static class DimensionRules
             }
         }
 
-        double innerClear = s.WheelDiameterMm / 2.0;
+        double wheelRadius = s.WheelDiameterMm / 2.0;
 
         // The hole stays 0.5 mm inside the wheel radius. A 36 mm wheel has radius 18, so the
         // maximum hole is 17.5.
-        double maxHole = SnapHole(System.Math.Max(HoleMinMm, innerClear - HoleMinMm));
-        if (innerClear <= HoleMinMm)
+        double maxHole = SnapHole(System.Math.Max(HoleMinMm, wheelRadius - HoleMinMm));
+        if (wheelRadius <= HoleMinMm)
             maxHole = HoleMinMm;
 
         if (s.HoleDistanceMm > maxHole)
@@ -100,20 +100,20 @@ public static class DimensionRules
         double maxH = SnapHole(System.Math.Max(HoleMinMm, r - HoleMinMm));
         // Gives 4–10 chips, about one per 8 mm. Math.Round rounds halves to even, so 36 mm gives 4
         // and 80 mm gives 10.
-        int visual = (int)System.Math.Clamp(System.Math.Round(d / 8.0), 4.0, 10.0);
+        int chipCount = (int)System.Math.Clamp(System.Math.Round(d / 8.0), 4.0, 10.0);
 
         // The sorted set drops duplicates created by snapping, so small wheels can return fewer
-        // chips than visual.
+        // chips than chipCount.
         SortedSet<double> chips = new();
-        if (visual <= 1)
+        if (chipCount <= 1)
         {
             chips.Add(maxH);
             return chips.ToList();
         }
 
-        for (int i = 0; i < visual; i++)
+        for (int i = 0; i < chipCount; i++)
         {
-            double t = (double)i / (visual - 1);
+            double t = (double)i / (chipCount - 1);
             double raw = HoleMinMm + t * (maxH - HoleMinMm);
             chips.Add(SnapHole(raw));
         }

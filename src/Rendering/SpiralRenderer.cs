@@ -590,22 +590,22 @@ public sealed class SpiralRenderer : IDisposable
         // draw scales. Draw every Nth tooth, enlarged to keep the star-shaped silhouette.
         int stepEvery = System.Math.Max(1, (int)System.Math.Ceiling(teeth / 24.0));
         double perTooth = (toothSize * stepEvery);
-        double halfGlancing = toothAngle * stepEvery;
+        double halfSpan = toothAngle * stepEvery;
 
         using var path = new SKPath();
         for (int i = 0; i < teeth; i += stepEvery)
         {
             double a = spin + i * (System.Math.PI * 2.0 / teeth);
-            double left = a - halfGlancing;
-            double right = a + halfGlancing;
+            double left = a - halfSpan;
+            double right = a + halfSpan;
             // Outward teeth rise from just inside the pitch circle. Inward teeth (inner rim of a
             // ring) start just outside it and point toward the center.
             double inRadius = outward ? size - perTooth * 0.25 : size + perTooth * 0.25;
             double outRadius = outward ? size + perTooth : size - perTooth;
 
             SKPoint p1 = Pt(center, inRadius, left);
-            SKPoint p2 = Pt(center, outRadius, left + halfGlancing * 0.25);
-            SKPoint p3 = Pt(center, outRadius, right - halfGlancing * 0.25);
+            SKPoint p2 = Pt(center, outRadius, left + halfSpan * 0.25);
+            SKPoint p3 = Pt(center, outRadius, right - halfSpan * 0.25);
             SKPoint p4 = Pt(center, inRadius, right);
 
             path.MoveTo(p1.X, p1.Y);

@@ -195,9 +195,9 @@ public sealed class SpiralCanvasView : ContentView, IDisposable
     private bool IsLargeWindow()
     {
         // Takes the larger of the last recorded host size and the current size.
-        double area = System.Math.Max(_hostW, _hostH);
+        double hostEdge = System.Math.Max(_hostW, _hostH);
         double viewEdge = System.Math.Max(Width, Height);
-        return System.Math.Max(area, viewEdge) >= 1100;
+        return System.Math.Max(hostEdge, viewEdge) >= 1100;
     }
 
     private bool IsSettling()
@@ -257,7 +257,7 @@ public sealed class SpiralCanvasView : ContentView, IDisposable
         // simulation, and its frame is dropped.
         int inFlight = latest - shown;
         if (inFlight == 0 && (playing || _dirty))
-            QueueWindowsRender();
+            QueueRender();
 
         // The timer stops only when nothing is playing, dirty or in flight, so the last queued
         // frame still lands.
@@ -265,7 +265,7 @@ public sealed class SpiralCanvasView : ContentView, IDisposable
             StopTimer();
     }
 
-    private void QueueWindowsRender()
+    private void QueueRender()
     {
         if (_disposed) return;
         // Cleared before snapshotting, so a change made during this render sets the flag again and
@@ -376,8 +376,8 @@ public sealed class SpiralCanvasView : ContentView, IDisposable
         _panLastY = totalY;
         // Example: a 20-unit drag moves the origin by 9.
         const float scale = 0.45f;
-        var focus = _engine.FixedOrigin;
-        _engine.FixedOrigin = new Vector2(focus.X + dx * scale, focus.Y + dy * scale);
+        var origin = _engine.FixedOrigin;
+        _engine.FixedOrigin = new Vector2(origin.X + dx * scale, origin.Y + dy * scale);
         _dirty = true;
         EnsureTimerForWork();
     }
