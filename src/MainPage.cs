@@ -292,7 +292,7 @@ public partial class MainPage : ContentPage
         WidthStepper.Value = s.BarWidthMm;
         // The hole cannot go past the wheel's radius less 0.5 mm, and never below 0.5. For
         // example, a 20 mm wheel gives a maximum of 9.5.
-        HoleStepper.Maximum = System.Math.Max(0.5, s.WheelDiameterMm / 2.0 - 0.5);
+        HoleStepper.Maximum = System.Math.Max(DimensionRules.HoleMinMm, s.WheelDiameterMm / 2.0 - DimensionRules.HoleMinMm);
         HoleStepper.Value = s.HoleDistanceMm;
         _suppressSteppers = false;
     }

@@ -156,7 +156,7 @@ public static class SpiroMath
         // Nearest point on the flat centre segment. The result is |distance − radius|, which is 0
         // on the track.
         Vector2 seg = new(System.Math.Clamp(p.X, -halfFlat, halfFlat), 0f);
-        return System.Math.Abs(System.Numerics.Vector2.Distance(p, seg) - radius);
+        return System.Math.Abs(Vector2.Distance(p, seg) - radius);
     }
 
     /// <summary>

@@ -201,8 +201,7 @@ public sealed class SpiralRenderer : IDisposable
         // mode.
         double outerR = pose.DonutOuterRadius + pose.WheelRadius + 8;
 
-        double result = System.Math.Max(rigid, System.Math.Max(fromPen, outerR));
-        return result;
+        return System.Math.Max(rigid, System.Math.Max(fromPen, outerR));
     }
 
     void DrawPaper(SKCanvas canvas, Vector2 origin, double extent)
@@ -580,8 +579,7 @@ public sealed class SpiralRenderer : IDisposable
             return;
 
         _toothPaint.Color = color;
-        double size = pitchRadius;
-        double toothSize = (size / teeth) * 1.15;
+        double toothSize = (pitchRadius / teeth) * 1.15;
         // Each tooth spans 0.55 of its half-pitch angle on each side, leaving a gap between
         // neighbours.
         double toothAngle = (System.Math.PI / teeth) * 0.55;
@@ -589,7 +587,7 @@ public sealed class SpiralRenderer : IDisposable
         // Level-of-detail for dense meshes: long tooth lists (e.g. large outer gear) alias badly at small
         // draw scales. Draw every Nth tooth, enlarged to keep the star-shaped silhouette.
         int stepEvery = System.Math.Max(1, (int)System.Math.Ceiling(teeth / 24.0));
-        double perTooth = (toothSize * stepEvery);
+        double perTooth = toothSize * stepEvery;
         double halfSpan = toothAngle * stepEvery;
 
         using var path = new SKPath();
@@ -600,8 +598,8 @@ public sealed class SpiralRenderer : IDisposable
             double right = a + halfSpan;
             // Outward teeth rise from just inside the pitch circle. Inward teeth (inner rim of a
             // ring) start just outside it and point toward the center.
-            double inRadius = outward ? size - perTooth * 0.25 : size + perTooth * 0.25;
-            double outRadius = outward ? size + perTooth : size - perTooth;
+            double inRadius = outward ? pitchRadius - perTooth * 0.25 : pitchRadius + perTooth * 0.25;
+            double outRadius = outward ? pitchRadius + perTooth : pitchRadius - perTooth;
 
             SKPoint p1 = Pt(center, inRadius, left);
             SKPoint p2 = Pt(center, outRadius, left + halfSpan * 0.25);

@@ -322,8 +322,7 @@ public sealed class SpiralEngine
                 if (s.Points.Count == 0) continue;
                 var copy = new InkStroke(s.Color);
                 int n = s.Points.Count;
-                int cap = n / decimate + 2;
-                copy.Points.Capacity = cap;
+                copy.Points.Capacity = n / decimate + 2;
                 for (int i = 0; i < n; i += decimate)
                     copy.Points.Add(s.Points[i]);
                 // The last point is always kept, so the line ends where the pen is.
