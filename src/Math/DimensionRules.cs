@@ -2,7 +2,7 @@ using SpiralGraph.Models;
 
 namespace SpiralGraph.Math;
 
-/// <summary>Millimeter dimensions shown in graph view and measurement labels.</summary>
+/// <summary>Snapping and fit rules for the millimetre sizes that the steppers and the hole ruler show.</summary>
 public static class DimensionRules
 {
     public const double MinMm = 1.0;

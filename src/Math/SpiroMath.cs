@@ -33,7 +33,7 @@ public static class SpiroMath
         return new Vector2((float)x, (float)y);
     }
 
-    /// <summary>Straight bar: traveler starts beside the long edge; s is arc length along the road and θ = s/r.</summary>
+    /// <summary>Straight bar: the wheel starts beside the long edge; s is arc length along the road and θ = s/r.</summary>
     public static Vector2 RackTrochoid(double r, double d, double s)
     {
         // The wheel centre rides at height r above the road y = 0. At s = 0 the pen is at (0, r −
@@ -63,7 +63,7 @@ public static class SpiroMath
 
     public static double RollingSpinOutside(double R, double r, double theta) => ((R + r) / r) * theta;
 
-    /// <summary>Bar road: θ = s/r, traveler spin = -(s/r) = -θ.</summary>
+    /// <summary>Bar road: θ = s/r, wheel spin = -(s/r) = -θ.</summary>
     public static double RollingSpinRack(double r, double s) => -(s / r);
 
     /// <summary>

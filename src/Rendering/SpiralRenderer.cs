@@ -33,9 +33,8 @@ public sealed class SpiralRenderer : IDisposable
     public bool ShowGhostPreview { get; set; } = true;
 
     /// <summary>
-    /// Backdrop behind the board — engine clear, paper rect, and any fill <see cref="DrawPaper"/> paints.
-    /// Defaults to stone ivory; designs set a background color that reads across the full canvas (including
-    /// HUD and any testbed area outside the paper).
+    /// Fills the whole canvas, the HUD strip included, and the paper that <see cref="DrawPaper"/> paints,
+    /// so the board reads as one surface. Defaults to the Tan paper.
     /// </summary>
     public SKColor PaperColor { get; set; } = new(0xE8, 0xD5, 0xB7);
     public SpiralRenderer()
@@ -44,14 +43,14 @@ public sealed class SpiralRenderer : IDisposable
         {
             IsAntialias = true,
             Style = SKPaintStyle.Fill,
-            Color = new SKColor(244, 241, 222) // gainsboro / graph-paper
+            Color = new SKColor(244, 241, 222) // replaced by PaperColor on every Draw
         };
         _gridPaint = new SKPaint
         {
             IsAntialias = true,
             Style = SKPaintStyle.Stroke,
             StrokeWidth = 1f,
-            Color = new SKColor(201, 194, 168, 85) // kraft-2 faint
+            Color = new SKColor(201, 194, 168, 85) // faint grid line
         };
         _inkPaint = new SKPaint
         {
@@ -97,7 +96,7 @@ public sealed class SpiralRenderer : IDisposable
             IsAntialias = true,
             Style = SKPaintStyle.Stroke,
             StrokeWidth = 1.2f,
-            Color = new SKColor(230, 57, 70, 128) // cherry accent (halved for glass-era weight)
+            Color = new SKColor(230, 57, 70, 128) // red accent at half alpha
         };
         _hudBarBg = new SKPaint { Color = new SKColor(42, 64, 85, 192), IsAntialias = true };
         _hudBarFg = new SKPaint { IsAntialias = true };
@@ -344,8 +343,8 @@ public sealed class SpiralRenderer : IDisposable
     }
 
     /// <summary>
-    /// Single filled circle with a hollow center. In Inside mode it bounds the roulette; in Outside it is
-    /// the inner hole paperboard annulus. Ticks/teeth match <paramref name="mode"/>.
+    /// A filled annulus. With Inside the wheel rolls on its inner edge, with Outside on its outer edge;
+    /// the teeth stand on the edge that <paramref name="mode"/> meshes with.
     /// </summary>
     void DrawRing(SKCanvas canvas, GearPose pose, MeshMode mode)
     {
@@ -360,7 +359,7 @@ public sealed class SpiralRenderer : IDisposable
         // EvenOdd makes the inner circle punch a hole, leaving an annulus.
         ringPath.FillType = SKPathFillType.EvenOdd;
 
-        _gearFillPaint.Color = new SKColor(91, 138, 168, 176); // teal-into-center ring
+        _gearFillPaint.Color = new SKColor(91, 138, 168, 176); // translucent teal ring
         canvas.DrawPath(ringPath, _gearFillPaint);
         _gearStrokePaint.Color = new SKColor(46, 90, 116, 255);
         _gearStrokePaint.StrokeWidth = 1.8f;
@@ -509,7 +508,7 @@ public sealed class SpiralRenderer : IDisposable
             canvas.DrawCircle(hx, hy, holeRad, _holeRimPaint);
         }
 
-        // Stub / pitch dot at the wheel center
+        // Hub dot at the wheel center
         _gearFillPaint.Color = new SKColor(255, 255, 255, 85);
         canvas.DrawCircle(c.X, c.Y, (float)System.Math.Clamp(r * 0.12, 0.7, 3.2), _gearFillPaint);
 
